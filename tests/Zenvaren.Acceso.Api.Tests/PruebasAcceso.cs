@@ -82,7 +82,7 @@ public class PruebasAcceso
     var h = Host();
     Espera(await Get(h, "/ok", Token()), HttpStatusCode.OK);
     var r = await Get(h, "/ok", null);
-    Espera(r, HttpStatusCode.Unauthorized, "Bearer");
+    Espera(r, HttpStatusCode.Unauthorized);
     Assert.Equal("Bearer", r.Headers.WwwAuthenticate.ToString());
   }
 
