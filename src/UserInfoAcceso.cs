@@ -28,8 +28,9 @@ internal sealed class UserInfoAcceso(
     var token = cabecera["Bearer ".Length..].Trim();
 
     // Endpoint del emisor del esquema registrado: metadatos descubiertos o Configuration en memoria.
-    var cm = esquemas.Get(opciones.Value.NombreEsquema).ConfigurationManager;
-    var endpoint = cm is null ? null : (await cm.GetConfigurationAsync(ct)).UserInfoEndpoint;
+    // Authority es obligatorio, así que JwtBearer siempre fija ConfigurationManager.
+    var cm = esquemas.Get(opciones.Value.NombreEsquema).ConfigurationManager!;
+    var endpoint = (await cm.GetConfigurationAsync(ct)).UserInfoEndpoint;
     if (string.IsNullOrEmpty(endpoint)) return null;
 
     using var pedido = new HttpRequestMessage(HttpMethod.Get, endpoint);
