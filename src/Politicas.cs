@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Authorization.Policy;
+using Microsoft.AspNetCore.Http;
 
 namespace Zenvaren.Acceso.Api;
 
@@ -71,7 +72,7 @@ internal sealed class ManejadorRequisitos : IAuthorizationHandler
 internal sealed class ResultadoAutorizacion : IAuthorizationMiddlewareResultHandler
 {
   private readonly AuthorizationMiddlewareResultHandler _porDefecto = new();
-  public Task HandleAsync(Microsoft.AspNetCore.Http.RequestDelegate next, Microsoft.AspNetCore.Http.HttpContext ctx,
+  public Task HandleAsync(RequestDelegate next, HttpContext ctx,
     AuthorizationPolicy policy, PolicyAuthorizationResult result)
   {
     var lista = result.Forbidden ? result.AuthorizationFailure?.FailedRequirements : null;
