@@ -38,8 +38,8 @@ internal sealed record RequisitoScope(string Scope) : IAuthorizationRequirement;
 
 internal sealed class ManejadorRequisitos : IAuthorizationHandler
 {
-  private OpcionesAcceso _opciones;
-  private TimeProvider _reloj;
+  private readonly OpcionesAcceso _opciones;
+  private readonly TimeProvider _reloj;
 
   public ManejadorRequisitos(OpcionesAcceso opciones, TimeProvider reloj)
   {
