@@ -90,7 +90,7 @@ internal sealed class ResultadoAutorizacion : IAuthorizationMiddlewareResultHand
     }
     // Any scope failure among the failed requirements gives 403 insufficient_scope, even when MFA
     // also failed.
-    if (result.Forbidden && result.AuthorizationFailure?.FailedRequirements is { } f2 && f2.OfType<RequisitoScope>().Any())
+    if (lista is not null && lista.OfType<RequisitoScope>().Any())
     {
       ctx.Response.StatusCode = (int)HttpStatusCode.Forbidden;
       ctx.Response.Headers.WWWAuthenticate = "Bearer error=\"insufficient_scope\"";
